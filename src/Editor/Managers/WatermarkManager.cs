@@ -1,0 +1,140 @@
+using System.Drawing;
+using BetterPictureAddon.Rendering;
+using SixLabors.Fonts;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Processing;
+using SCOverlay.API;
+using SixLabors.ImageSharp.Drawing.Processing;
+using SixLabors.ImageSharp.Drawing;
+using Size = SixLabors.ImageSharp.Size;
+using PointF = System.Drawing.PointF;
+using Point = System.Drawing.Point;
+using FontFamily = SixLabors.Fonts.FontFamily;
+using SystemFonts = SixLabors.Fonts.SystemFonts;
+
+namespace BetterPictureAddon.Editor.Managers;
+
+/// <summary>
+/// Holds one watermark at a time, either text or image. Its position is in image pixels, not
+/// picture-box pixels.
+/// </summary>
+public class WatermarkManager
+{
+    public bool IsEnabled { get; set; }
+    private string? _text;
+    private Image<Rgba32>? _image;
+    private PointF _position = new PointF(50, 50);
+    private float _opacity = 0.7f;
+    /// <summary>
+    /// Fraction used for sizing; the size slider maps 0–100 to 0–0.4.
+    /// </summary>
+    private float _size = 0.1f;
+
+    private bool _isDragging = false;
+    private PointF _dragStartImagePosition;
+    private Point _dragStartMousePosition;
+    
+    private readonly EditorForm _parentForm;
+    private readonly IAddonHost _host;
+    private readonly FontFamily _fontFamily;
+
+    public WatermarkManager(EditorForm parentForm, string addonPath, IAddonHost host)
+    {
+        _parentForm = parentForm;
+        _host = host;
+
+        // Falls back to the first installed family when Arial is absent. First() throws if no
+        // fonts are installed.
+        if (!SystemFonts.TryGet("Arial", out var arial)) arial = SystemFonts.Families.First(); _fontFamily = arial;
+    }
+
+    /// <summary>
+    /// Slider 70 gives opacity 0.7.
+    /// </summary>
+    public void UpdateOpacity(int sliderValue) => _opacity = sliderValue / 100f;
+    /// <summary>
+    /// Slider 50 gives 0.5 × 0.4 = 0.2.
+    /// </summary>
+    public void UpdateSize(int sliderValue) => _size = (sliderValue / 100f) * 0.4f;
+
+    public void SetTextWatermark()
+    {
+        // Dialog layout is given at 96 DPI and scaled by the host factor, e.g. 300 at 1.5 becomes
+        // 450.
+        int Scale(int value) => (int)(value * _host.DpiScale);
+
+        using (var textForm = new Form())
+        {
+            textForm.Width = Scale(300);
+            textForm.Height = Scale(150);
+            textForm.Text = "Enter Watermark Text";
+            textForm.Font = _host.Theme_TextFont;
+
+            var textBox = new TextBox { Left = Scale(20), Top = Scale(20), Width = Scale(250) };
+            var okButton = new Button { Text = "OK", Left = Scale(190), Top = Scale(60), DialogResult = DialogResult.OK, Size = new System.Drawing.Size(Scale(80), Scale(30)) };
+            
+            textForm.Controls.AddRange(new Control[] { textBox, okButton });
+
+            if (_parentForm.ShowDialogTemporarily(textForm) == DialogResult.OK)
+            {
+                _text = textBox.Text;
+                // Choosing text replaces any image watermark, so the image is disposed here.
+                _image?.Dispose();
+                _image = null;
+            }
+        }
+    }
+
+    public void SetImageWatermark()
+    {
+        using var openFileDialog = new OpenFileDialog { Filter = "PNG Images|*.png" };
+        if (openFileDialog.ShowDialog() == DialogResult.OK)
+        {
+            // Choosing an image clears the text; only one kind is active at a time.
+            _image = SixLabors.ImageSharp.Image.Load<Rgba32>(openFileDialog.FileName);
+            _text = null;
+        }
+    }
+
+    public void HandleMouseDown(MouseEventArgs e, System.Drawing.Size pictureBoxSize, Size imageSize)
+    {
+        if (!IsEnabled) return;
+
+        // Offsets are measured from the press point, not from the last move, so rounding does not
+        // build up over a drag.
+        _isDragging = true;
+        _dragStartMousePosition = e.Location;
+        _dragStartImagePosition = _position;
+    }
+
+    public void HandleMouseMove(MouseEventArgs e, System.Drawing.Size pictureBoxSize, Size imageSize)
+    {
+        if (!_isDragging) return;
+
+        float deltaX = e.Location.X - _dragStartMousePosition.X;
+        float deltaY = e.Location.Y - _dragStartMousePosition.Y;
+        
+        // Converts picture-box pixels to image pixels. For example, a 10 px move on a 500 px box
+        // showing a 2000 px image shifts the watermark by 40 px.
+        float deltaImageX = deltaX * ((float)imageSize.Width / pictureBoxSize.Width);
+        float deltaImageY = deltaY * ((float)imageSize.Height / pictureBoxSize.Height);
+
+        _position = new PointF(_dragStartImagePosition.X + deltaImageX, _dragStartImagePosition.Y + deltaImageY);
+    }
+
+    public void HandleMouseUp() => _isDragging = false;
+
+    public void RecalculatePosition(Size oldSize, Size newSize)
+    {
+        // A zero old size would divide by zero, so the position is left as is.
+        if (oldSize.Width == 0 || oldSize.Height == 0) return;
+        
+        // Keeps the watermark at the same relative spot. For example, x 100 of 400 becomes x 200
+        // of 800.
+        float relX = (float)_position.X / oldSize.Width;
+        float relY = (float)_position.Y / oldSize.Height;
+
+        _position = new PointF(newSize.Width * relX, newSize.Height * relY);
+    }
+}
