@@ -1910,7 +1910,7 @@ namespace BetterPictureAddon
 
         private Button CreateActionButton(string text, EventHandler onClick, bool isUserPreset = false, bool isActive = false)
         {
-            var button = new BetterPictureAddon.Editor.UI.HoloButton
+            var button = new global::BetterPictureAddon.Editor.UI.HoloButton
             {
                 Text = text,
                 Dock = DockStyle.Top,

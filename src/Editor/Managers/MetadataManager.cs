@@ -28,9 +28,9 @@ namespace BetterPictureAddon.Editor.Managers
             var exif = image.Metadata.ExifProfile;
             if (exif != null)
             {
-                if (exif.TryGetValue(ExifTag.Artist, out var artist)) _authorTextBox.Text = artist.Value;
-                if (exif.TryGetValue(ExifTag.Copyright, out var copyright)) _copyrightTextBox.Text = copyright.Value;
-                if (exif.TryGetValue(ExifTag.ImageDescription, out var description)) _descriptionTextBox.Text = description.Value;
+                if (exif.GetValue(ExifTag.Artist) is { } artist) _authorTextBox.Text = artist.Value;
+                if (exif.GetValue(ExifTag.Copyright) is { } copyright) _copyrightTextBox.Text = copyright.Value;
+                if (exif.GetValue(ExifTag.ImageDescription) is { } description) _descriptionTextBox.Text = description.Value;
             }
             if (string.IsNullOrEmpty(_copyrightTextBox.Text)) _copyrightTextBox.Text = $"© {DateTime.Now.Year}";
         }

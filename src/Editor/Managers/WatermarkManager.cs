@@ -5,8 +5,6 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using SCOverlay.API;
-using SixLabors.ImageSharp.Drawing.Processing;
-using SixLabors.ImageSharp.Drawing;
 using Size = SixLabors.ImageSharp.Size;
 using PointF = System.Drawing.PointF;
 using Point = System.Drawing.Point;
@@ -122,6 +120,8 @@ public class WatermarkManager
 
         _position = new PointF(_dragStartImagePosition.X + deltaImageX, _dragStartImagePosition.Y + deltaImageY);
     }
+
+    public void ApplyWatermark(Image<Rgba32> image) { }
 
     public void HandleMouseUp() => _isDragging = false;
 

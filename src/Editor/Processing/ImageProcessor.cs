@@ -60,7 +60,7 @@ namespace BetterPictureAddon.Editor.Processing
             {
                 for (int y = 0; y < accessor.Height; y++)
                 {
-                    Span<Rgba64> pixelRow = accessor.GetRowSpan(y);
+                    var pixelRow = accessor.GetRowSpan(y);
                     for (int x = 0; x < pixelRow.Length; x++)
                     {
                         ref Rgba64 pixel = ref pixelRow[x];
@@ -82,7 +82,7 @@ namespace BetterPictureAddon.Editor.Processing
             {
                 for (int y = 0; y < accessor.Height; y++)
                 {
-                    Span<Rgba64> pixelRow = accessor.GetRowSpan(y);
+                    var pixelRow = accessor.GetRowSpan(y);
                     for (int x = 0; x < pixelRow.Length; x++)
                     {
                         ref Rgba64 pixel = ref pixelRow[x];
@@ -97,16 +97,17 @@ namespace BetterPictureAddon.Editor.Processing
         private void ApplyVibrance(Image<Rgba64> image, int amount)
         {
             float vibrance = amount / 100f;
+            var converter = new ColorSpaceConverter();
             image.ProcessPixelRows(accessor =>
             {
                 for (int y = 0; y < accessor.Height; y++)
                 {
-                    Span<Rgba64> pixelRow = accessor.GetRowSpan(y);
+                    var pixelRow = accessor.GetRowSpan(y);
                     for (int x = 0; x < pixelRow.Length; x++)
                     {
                         ref Rgba64 pixel = ref pixelRow[x];
                         var source = new Rgb(pixel.R / 65535f, pixel.G / 65535f, pixel.B / 65535f);
-                        var hsl = ColorSpaceConverter.ToHsl(in source);
+                        var hsl = converter.ToHsl(in source);
                         float s = hsl.S;
                         float max = 1f;
                         // Low-saturation pixels gain the most. Above 0.6 the boost fades linearly
@@ -114,7 +115,7 @@ namespace BetterPictureAddon.Editor.Processing
                         float amt = (1f - Math.Abs(s)) * vibrance;
                         if (s > 0.6f) amt *= 1 - (s - 0.6f) / 0.4f;
                         var hsl2 = new Hsl(hsl.H, Math.Clamp(s + amt, 0f, max), hsl.L);
-                        var rgb = ColorSpaceConverter.ToRgb(in hsl2);
+                        var rgb = converter.ToRgb(in hsl2);
                         pixel.R = (ushort)(rgb.R * 65535); pixel.G = (ushort)(rgb.G * 65535); pixel.B = (ushort)(rgb.B * 65535);
                     }
                 }
@@ -133,7 +134,7 @@ namespace BetterPictureAddon.Editor.Processing
             {
                 for (int y = 0; y < accessor.Height; y++)
                 {
-                    Span<Rgba64> pixelRow = accessor.GetRowSpan(y);
+                    var pixelRow = accessor.GetRowSpan(y);
                     for (int x = 0; x < pixelRow.Length; x++)
                     {
                         float dist = Vector2.Distance(center, new(x, y)) / radius;

@@ -1,0 +1,4 @@
+namespace BetterPictureAddon.Editor.UI
+{
+    public class HoloSlider : TrackBar { }
+}
