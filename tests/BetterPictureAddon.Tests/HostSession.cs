@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using SCOverlay.Host;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -38,6 +40,22 @@ namespace BetterPictureAddon.Tests
                 if (watch.ElapsedMilliseconds > 10000) throw new TimeoutException("Waited in vain for " + what);
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>Waits until a form of the type is open, such as a modal dialog a menu click opened.</summary>
+        public T WaitForForm<T>() where T : Form
+        {
+            T form = null;
+            WaitFor(() => { Host.Invoke(() => form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible)); return form != null; }, typeof(T).Name);
+            return form;
+        }
+
+        /// <summary>Writes a PNG of one colour, such as an image for the gallery or the editor.</summary>
+        public static void SavePng(string path, Rgba32 color, int width = 64, int height = 48)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using var image = new Image<Rgba32>(width, height, color);
+            image.SaveAsPng(path);
         }
 
         public void Dispose()

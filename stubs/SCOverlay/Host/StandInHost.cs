@@ -85,7 +85,10 @@ namespace SCOverlay.Host
         public void Post(string command) => _window!.BeginInvoke(new Action(() => Handle(command)));
 
         /// <summary>Runs a command on the UI thread and waits until it returns.</summary>
-        public void Execute(string command) => _window!.Invoke(new Action(() => Handle(command)));
+        public void Execute(string command) => Invoke(() => Handle(command));
+
+        /// <summary>Runs the action on the UI thread and waits until it returns.</summary>
+        public void Invoke(Action action) => _window!.Invoke(action);
 
         private void Handle(string command)
         {
