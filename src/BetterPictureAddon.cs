@@ -110,7 +110,7 @@ namespace BetterPictureAddon
             ReloadSettings();
             ReloadGlobalHdrSettings();
 
-            _host.RegisterHotkey(OnQuickCaptureHotkey, "BP_QuickCapture", "Shift+F12");
+            _host.RegisterHotkey(OnQuickCaptureHotkey, "BP_QuickCapture", _host.GetSetting("BP_QuickCapture", "Shift+F12"));
         }
         
         private void InitializeSoundPlayer()
