@@ -227,7 +227,8 @@ namespace BetterPictureAddon
         {
             // Web parameter names map to the hidden WinForms sliders, which remain the single
             // source of the values. An unknown name is ignored. Setting Value fires the slider's
-            // ValueChanged, which starts the debounced render.
+            // ValueChanged, which starts the debounced render; the change is then recorded as an
+            // undo step, as a slider's mouse-up does.
             HoloSlider slider = param switch
             {
                 "red" => _redSlider,
@@ -243,6 +244,7 @@ namespace BetterPictureAddon
             // The value is clamped to the slider's own range. For example, 80 for "red" becomes
             // 50, because the channel sliders span -50..50.
             slider.Value = Math.Clamp(value, slider.Minimum, slider.Maximum);
+            PushCurrentStateToUndoStack(false);
         }
         // bp.local/preview.png → letzter gerenderter PNG
         private void OnWebResourceRequested(object sender, Microsoft.Web.WebView2.Core.CoreWebView2WebResourceRequestedEventArgs e)
@@ -449,11 +451,11 @@ namespace BetterPictureAddon
             };
 
             // Pending HDR settings are written when the window closes. This is skipped when the
-            // editor is being replaced by SwitchToEditor.
+            // editor is being replaced by SwitchToEditor, or when closing moved or deleted the files.
             FormClosing += async (s, e) =>
             {
                 // Save any pending HDRJSON changes to handle UI interactions without mouse-up.
-                if (_isHdrProject && !_isSwitchingFile)
+                if (_isHdrProject && !_isSwitchingFile && File.Exists(_originalImagePath))
                 {
                     await SaveHdrProjectFileAsync();
                 }

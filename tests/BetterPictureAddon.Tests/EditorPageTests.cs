@@ -1,0 +1,135 @@
+using System.Reflection;
+using BetterPictureAddon.Editor.UI;
+using Microsoft.Web.WebView2.Core;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Formats.Png;
+using SixLabors.ImageSharp.Metadata.Profiles.Exif;
+using SixLabors.ImageSharp.PixelFormats;
+using Xunit;
+
+namespace BetterPictureAddon.Tests
+{
+    /// <summary>The editor jobs, driven through the host's page command as the editor page would.</summary>
+    public class EditorPageTests
+    {
+        private static readonly Rgba32 Orange = new(200, 120, 40);
+
+        /// <summary>The add-on's session with the editor opened on a new image, as gallery and thumbnail open it.</summary>
+        private sealed class Editor : IDisposable
+        {
+            public HostSession Session { get; } = new();
+            public string Image { get; }
+            public CoreWebView2 Page { get; private set; }
+
+            public Editor(string name = "shot.png")
+            {
+                Image = Path.Combine(Session.Root, "Originals", name);
+                HostSession.SavePng(Image, Orange);
+            }
+
+            public Editor Open(string path = null)
+            {
+                var open = typeof(BetterPictureAddon).GetMethod("OpenEditorWithImage", BindingFlags.NonPublic | BindingFlags.Instance);
+                Session.Host.Invoke(() => open.Invoke(Session.Addon, new object[] { path ?? Image }));
+                HostSession.WaitFor(() => (Page = CoreWebView2.Current) != null, "the editor page");
+                Preview(1);
+                return this;
+            }
+
+            /// <summary>Waits for the page's count-th preview message and fetches preview.png as the page does.</summary>
+            public Image<Rgba64> Preview(int count)
+            {
+                HostSession.WaitFor(() => Posted().Length >= count, "preview " + count);
+                Assert.StartsWith("{\"type\":\"preview\"", Posted()[count - 1]);
+                CoreWebView2WebResourceResponse response = null;
+                Session.Host.Invoke(() => response = Page.Fetch("https://bp.local/preview.png?v=" + count));
+                Assert.Equal(200, response.StatusCode);
+                return SixLabors.ImageSharp.Image.Load<Rgba64>(response.Content);
+            }
+
+            public string[] Posted()
+            {
+                string[] posted = null;
+                Session.Host.Invoke(() => posted = Page.PostedMessages.ToArray());
+                return posted;
+            }
+
+            public void Send(string json) => Session.Host.Execute("page " + json);
+
+            public void Dispose() => Session.Dispose();
+        }
+
+        private static Rgba64 Centre(Image<Rgba64> image) => image[image.Width / 2, image.Height / 2];
+
+        [Fact]
+        public void ReadyPostsThePreviewOfTheRenderedImage()
+        {
+            using var editor = new Editor().Open();
+            editor.Send("{\"action\":\"ready\"}");
+            using var preview = editor.Preview(2);
+            Assert.Equal("{\"type\":\"preview\",\"v\":2,\"dims\":\"64 × 48\"}", editor.Posted()[1]);
+            Assert.Equal(Orange, Centre(preview).ToRgba32());
+        }
+
+        [Fact]
+        public void SaturationMinus100GivesAGreyPreview()
+        {
+            using var editor = new Editor().Open();
+            editor.Send("{\"action\":\"adjust\",\"param\":\"saturation\",\"value\":-100}");
+            var grey = Centre(editor.Preview(2));
+            Assert.True(grey.R == grey.G && grey.G == grey.B && grey.R != Orange.R * 257);
+        }
+
+        [Fact]
+        public void UndoRedoAndResetRestoreThePreview()
+        {
+            using var editor = new Editor().Open();
+            editor.Send("{\"action\":\"adjust\",\"param\":\"blue\",\"value\":50}");
+            var blue = Centre(editor.Preview(2)).ToRgba32();
+            Assert.Equal(new Rgba32(200, 120, 90), blue);
+            editor.Send("{\"action\":\"undo\"}");
+            Assert.Equal(Orange, Centre(editor.Preview(3)).ToRgba32());
+            editor.Send("{\"action\":\"redo\"}");
+            Assert.Equal(blue, Centre(editor.Preview(4)).ToRgba32());
+            editor.Send("{\"action\":\"reset\"}");
+            Assert.Equal(Orange, Centre(editor.Preview(5)).ToRgba32());
+            editor.Send("{\"action\":\"undo\"}");
+            Assert.Equal(blue, Centre(editor.Preview(6)).ToRgba32());
+        }
+
+        [Fact]
+        public void ExportWritesA16BitPngWithTheAdjustmentAndExif()
+        {
+            using var editor = new Editor().Open();
+            editor.Send("{\"action\":\"adjust\",\"param\":\"saturation\",\"value\":-100}");
+            var grey = Centre(editor.Preview(2));
+            editor.Send("{\"action\":\"export\"}");
+            var notified = "[notify] " + editor.Session.Host.T("bp.editor.notify.saved");
+            HostSession.WaitFor(() => editor.Session.Output.Contains(notified), "the saved notification");
+
+            var file = Assert.Single(Directory.GetFiles(Path.Combine(editor.Session.Root, "Edited")));
+            Assert.True(System.Text.RegularExpressions.Regex.IsMatch(file, @"shot_edited_\d{14}\.png$"), file);
+            using var exported = SixLabors.ImageSharp.Image.Load<Rgba64>(file);
+            Assert.Equal(PngBitDepth.Bit16, exported.Metadata.GetPngMetadata().BitDepth);
+            Assert.Equal("BetterPicture Addon", exported.Metadata.ExifProfile.GetValue(ExifTag.Software).Value);
+            Assert.Equal(grey.ToRgba32(), Centre(exported).ToRgba32());
+        }
+
+        [Theory]
+        [InlineData(DialogResult.Yes, "processed/shot.png")]
+        [InlineData(DialogResult.No, null)]
+        [InlineData(DialogResult.Cancel, "shot.png")]
+        public void CloseMovesDeletesOrKeepsTheOriginal(DialogResult answer, string left)
+        {
+            using var editor = new Editor().Open();
+            editor.Session.Host.Post("page {\"action\":\"close\"}");
+            var dialog = editor.Session.WaitForForm<SaveActionDialog>();
+            editor.Session.Host.Invoke(() => dialog.DialogResult = answer);
+            HostSession.WaitFor(() => CoreWebView2.Current == null, "the editor to close");
+
+            var originals = Path.Combine(editor.Session.Root, "Originals");
+            var files = Directory.GetFiles(originals, "*", SearchOption.AllDirectories);
+            Assert.Equal(left == null ? new string[0] : new[] { Path.Combine(originals, left) }, files);
+        }
+    }
+}
