@@ -1,5 +1,7 @@
 using System.Reflection;
+using System.Text.Json;
 using BetterPictureAddon.Editor.UI;
+using BetterPictureAddon.HDR;
 using Microsoft.Web.WebView2.Core;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Png;
@@ -20,6 +22,7 @@ namespace BetterPictureAddon.Tests
             public HostSession Session { get; } = new();
             public string Image { get; }
             public CoreWebView2 Page { get; private set; }
+            public string Sidecar => Path.Combine(Session.Root, "Originals", "HDR Raw Config", "shot.json");
 
             public Editor(string name = "shot.png")
             {
@@ -27,13 +30,34 @@ namespace BetterPictureAddon.Tests
                 HostSession.SavePng(Image, Orange);
             }
 
-            public Editor Open(string path = null)
+            public void WriteSidecar(HDRParameters parameters)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Sidecar));
+                File.WriteAllText(Sidecar, JsonSerializer.Serialize(new EditorHistoryState { HdrParameters = parameters }));
+            }
+
+            public Editor Open()
             {
                 var open = typeof(BetterPictureAddon).GetMethod("OpenEditorWithImage", BindingFlags.NonPublic | BindingFlags.Instance);
-                Session.Host.Invoke(() => open.Invoke(Session.Addon, new object[] { path ?? Image }));
-                HostSession.WaitFor(() => (Page = CoreWebView2.Current) != null, "the editor page");
+                Session.Host.Invoke(() => open.Invoke(Session.Addon, new object[] { Image }));
+                return WaitForPage(null);
+            }
+
+            /// <summary>Waits for a page other than the one given and for its first preview.</summary>
+            public Editor WaitForPage(CoreWebView2 previous)
+            {
+                HostSession.WaitFor(() => (Page = CoreWebView2.Current) != null && Page != previous, "the editor page");
                 Preview(1);
                 return this;
+            }
+
+            /// <summary>Sends close as the page does and answers the save dialog.</summary>
+            public void Close(DialogResult answer)
+            {
+                Session.Host.Post("page {\"action\":\"close\"}");
+                var dialog = Session.WaitForForm<SaveActionDialog>();
+                Session.Host.Invoke(() => dialog.DialogResult = answer);
+                HostSession.WaitFor(() => CoreWebView2.Current == null, "the editor to close");
             }
 
             /// <summary>Waits for the page's count-th preview message and fetches preview.png as the page does.</summary>
@@ -116,20 +140,43 @@ namespace BetterPictureAddon.Tests
         }
 
         [Theory]
-        [InlineData(DialogResult.Yes, "processed/shot.png")]
-        [InlineData(DialogResult.No, null)]
-        [InlineData(DialogResult.Cancel, "shot.png")]
-        public void CloseMovesDeletesOrKeepsTheOriginal(DialogResult answer, string left)
+        [InlineData(DialogResult.Yes, "shot.png", "processed/shot.png")]
+        [InlineData(DialogResult.No, "shot.png")]
+        [InlineData(DialogResult.Cancel, "shot.png", "shot.png")]
+        [InlineData(DialogResult.Yes, "HDR Raw/shot.png", "processed/shot.json", "processed/shot.png")]
+        [InlineData(DialogResult.No, "HDR Raw/shot.png")]
+        public void CloseMovesDeletesOrKeepsTheOriginal(DialogResult answer, string image, params string[] left)
         {
-            using var editor = new Editor().Open();
-            editor.Session.Host.Post("page {\"action\":\"close\"}");
-            var dialog = editor.Session.WaitForForm<SaveActionDialog>();
-            editor.Session.Host.Invoke(() => dialog.DialogResult = answer);
-            HostSession.WaitFor(() => CoreWebView2.Current == null, "the editor to close");
+            using var editor = new Editor(image);
+            if (image.StartsWith("HDR")) editor.WriteSidecar(new HDRParameters());
+            editor.Open().Close(answer);
 
             var originals = Path.Combine(editor.Session.Root, "Originals");
-            var files = Directory.GetFiles(originals, "*", SearchOption.AllDirectories);
-            Assert.Equal(left == null ? new string[0] : new[] { Path.Combine(originals, left) }, files);
+            var files = Directory.GetFiles(originals, "*", SearchOption.AllDirectories).OrderBy(f => f);
+            Assert.Equal(left.Select(f => Path.Combine(originals, f)), files);
+        }
+
+        [Fact]
+        public void SwitchRawOpensTheHdrProjectWithItsSidecarAndClosingWritesItBack()
+        {
+            using var editor = new Editor();
+            var raw = Path.Combine(editor.Session.Root, "Originals", "HDR Raw", "shot.png");
+            HostSession.SavePng(raw, new Rgba32(90, 60, 30));
+            var parameters = new HDRParameters { Exposure = 2f, Gamma = 1.8f };
+            editor.WriteSidecar(parameters);
+            editor.Open().Send("{\"action\":\"switchRaw\"}");
+            using var preview = editor.WaitForPage(editor.Page).Preview(1);
+
+            Image<Rgba64> ToneMapped(HDRParameters p) { using var png = File.OpenRead(raw); return HDRProcessingService.ProcessImageToMemoryAsync(png, p).Result; }
+            using var expected = ToneMapped(parameters);
+            using var byDefault = ToneMapped(new HDRParameters());
+            Assert.Equal(Centre(expected), Centre(preview));
+            Assert.NotEqual(Centre(byDefault), Centre(preview));
+
+            File.Delete(editor.Sidecar);
+            editor.Close(DialogResult.Cancel);
+            HostSession.WaitFor(() => File.Exists(editor.Sidecar), "the sidecar to be written");
+            Assert.Equal(2f, JsonSerializer.Deserialize<EditorHistoryState>(File.ReadAllText(editor.Sidecar)).HdrParameters.Exposure);
         }
     }
 }
