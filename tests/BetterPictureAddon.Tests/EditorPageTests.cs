@@ -1,7 +1,7 @@
-using System.Reflection;
 using System.Text.Json;
 using BetterPictureAddon.Editor.UI;
 using BetterPictureAddon.HDR;
+using BetterPictureAddon.UI;
 using Microsoft.Web.WebView2.Core;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Png;
@@ -16,7 +16,7 @@ namespace BetterPictureAddon.Tests
     {
         private static readonly Rgba32 Orange = new(200, 120, 40);
 
-        /// <summary>The add-on's session with the editor opened on a new image, as gallery and thumbnail open it.</summary>
+        /// <summary>The add-on in the host with a new image in Originals, opened in the editor from the gallery.</summary>
         private sealed class Editor : IDisposable
         {
             public HostSession Session { get; } = new();
@@ -36,11 +36,20 @@ namespace BetterPictureAddon.Tests
                 File.WriteAllText(Sidecar, JsonSerializer.Serialize(new EditorHistoryState { HdrParameters = parameters }));
             }
 
+            /// <summary>Menu → Gallery, picks the image and opens it.</summary>
             public Editor Open()
             {
-                var open = typeof(BetterPictureAddon).GetMethod("OpenEditorWithImage", BindingFlags.NonPublic | BindingFlags.Instance);
-                Session.Host.Invoke(() => open.Invoke(Session.Addon, new object[] { Image }));
-                return WaitForPage(null);
+                var previous = CoreWebView2.Current;
+                Session.Host.Execute("1");
+                Session.Host.Post("2");
+                var gallery = Session.WaitForForm<GalleryForm>();
+                Session.Host.Invoke(() =>
+                {
+                    gallery.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().Single(i => Image.Equals(i.Tag)).Selected = true;
+                    var buttons = gallery.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>();
+                    buttons.Single(b => b.Text == Session.Host.T("bp.settings.button.open_text")).PerformClick();
+                });
+                return WaitForPage(previous);
             }
 
             /// <summary>Waits for a page other than the one given and for its first preview.</summary>
