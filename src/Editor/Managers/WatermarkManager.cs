@@ -121,7 +121,51 @@ public class WatermarkManager
         _position = new PointF(_dragStartImagePosition.X + deltaImageX, _dragStartImagePosition.Y + deltaImageY);
     }
 
-    public void ApplyWatermark(Image<Rgba32> image) { }
+    /// <summary>
+    /// When enabled, blends the watermark onto the image at _opacity with its top-left corner at
+    /// _position. Text is _size × the image height tall; an image watermark is scaled to _size ×
+    /// the image width, keeping its aspect ratio.
+    /// </summary>
+    public void ApplyWatermark(Image<Rgba32> image)
+    {
+        if (!IsEnabled) return;
+        using var mark = CreateWatermarkImage(image.Size());
+        if (mark == null) return;
+        var location = new SixLabors.ImageSharp.Point((int)_position.X, (int)_position.Y);
+        // DrawImage clips a watermark that overlaps the edge but throws for one dragged wholly
+        // off the image.
+        if (!new SixLabors.ImageSharp.Rectangle(location, mark.Size()).IntersectsWith(image.Bounds())) return;
+        image.Mutate(ctx => ctx.DrawImage(mark, location, _opacity));
+    }
+
+    /// <summary>
+    /// The watermark at its drawn size, or null when neither text nor image is set. ImageSharp
+    /// alone cannot draw text, so the text is rendered white with System.Drawing into a
+    /// transparent bitmap, which is then loaded as an ImageSharp image.
+    /// </summary>
+    private Image<Rgba32>? CreateWatermarkImage(Size imageSize)
+    {
+        if (_image != null) return _image.Clone(ctx => ctx.Resize(Math.Max(1, (int)(imageSize.Width * _size)), 0));
+        if (string.IsNullOrEmpty(_text)) return null;
+
+        using var font = new System.Drawing.Font(_fontFamily.Name, Math.Max(1f, imageSize.Height * _size), GraphicsUnit.Pixel);
+        System.Drawing.SizeF textSize;
+        using (var probe = new Bitmap(1, 1))
+        using (var probeGraphics = Graphics.FromImage(probe))
+        {
+            textSize = probeGraphics.MeasureString(_text, font);
+        }
+        using var bitmap = new Bitmap((int)Math.Ceiling(textSize.Width), (int)Math.Ceiling(textSize.Height), System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using (var graphics = Graphics.FromImage(bitmap))
+        {
+            graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+            graphics.DrawString(_text, font, Brushes.White, 0, 0);
+        }
+        using var png = new MemoryStream();
+        bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        png.Position = 0;
+        return SixLabors.ImageSharp.Image.Load<Rgba32>(png);
+    }
 
     public void HandleMouseUp() => _isDragging = false;
 

@@ -1,4 +1,11 @@
 namespace BetterPictureAddon.Editor.UI
 {
-    public class HoloSlider : TrackBar { }
+    /// <summary>A TrackBar in the theme's field colour.</summary>
+    public class HoloSlider : TrackBar
+    {
+        public HoloSlider()
+        {
+            BackColor = Theme.Field;
+        }
+    }
 }
