@@ -1,9 +1,12 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Numerics;
 using BetterPictureAddon.HDR;
 using SCOverlay.API;
 using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Processing;
 
 namespace BetterPictureAddon.Rendering
 {
@@ -24,6 +27,9 @@ namespace BetterPictureAddon.Rendering
 
         public CaptureService(IAddonHost host) => _host = host;
 
+        /// <summary>
+        /// Whether the display runs in HDR. No display here does, so Auto captures SDR.
+        /// </summary>
         public bool IsHdrSystemAvailable() => false;
 
         /// <summary>
@@ -36,7 +42,25 @@ namespace BetterPictureAddon.Rendering
                 var type = mode == CaptureMode.ForceHDR || (mode == CaptureMode.Auto && IsHdrSystemAvailable()) ? ImageType.HDR : ImageType.SDR;
                 var image = CaptureScreen(screen.Bounds);
                 if (type == ImageType.SDR) return new CaptureResult { Image = image, Type = ImageType.SDR };
-                throw new NotImplementedException("HDR capture");
+
+                // Reading an HDR display's own frame needs a device this machine lacks: the
+                // captured screen stands in for it, decoded to linear light with the display
+                // gamma of 2.2 (the tone mapping's default Gamma, so the defaults give the screen
+                // back as it was).
+                Image<Rgba64> raw;
+                using (image) raw = image.Clone(c => c.ProcessPixelRowsAsVector4(row =>
+                {
+                    for (int x = 0; x < row.Length; x++)
+                    {
+                        var pixel = row[x];
+                        row[x] = new Vector4((float)Math.Pow(pixel.X, 2.2), (float)Math.Pow(pixel.Y, 2.2), (float)Math.Pow(pixel.Z, 2.2), pixel.W);
+                    }
+                }));
+                using var rawPng = new MemoryStream();
+                await raw.SaveAsPngAsync(rawPng, new PngEncoder { BitDepth = PngBitDepth.Bit16 });
+                rawPng.Position = 0;
+                var toneMapped = await HDRProcessingService.ProcessImageToMemoryAsync(rawPng, parameters);
+                return new CaptureResult { Image = toneMapped!, RawHdrSource = raw, Type = ImageType.HDR };
             }
             catch (Exception ex)
             {
