@@ -13,19 +13,6 @@ namespace BetterPictureAddon.Tests
     {
         private static readonly Rgba32 Swatch = new(30, 144, 255);
 
-        /// <summary>
-        /// xunit loads a shadow copy of the add-on, so its Resources (the feedback logo) are copied
-        /// beside that copy, where the add-on looks for them.
-        /// </summary>
-        public CaptureTests()
-        {
-            var assembly = typeof(BetterPictureAddon).Assembly;
-            var shadow = Path.Combine(Path.GetDirectoryName(assembly.Location), "Resources");
-            Directory.CreateDirectory(shadow);
-            foreach (var file in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(new Uri(assembly.CodeBase).LocalPath), "Resources")))
-                File.Copy(file, Path.Combine(shadow, Path.GetFileName(file)), true);
-        }
-
         /// <summary>Puts a borderless window of the swatch colour at (100, 100) on the screen.</summary>
         private static void ShowSwatch(HostSession session) => session.Host.Invoke(() => new Form
         {
