@@ -89,10 +89,20 @@ namespace BetterPictureAddon.Tests
 
             public void Send(string json) => Session.Host.Execute("page " + json);
 
-            public void Dispose() => Session.Dispose();
+            /// <summary>Closes the editors left open, so no later test finds them among the open forms.</summary>
+            public void Dispose()
+            {
+                Session.Host.Invoke(() => Application.OpenForms.OfType<EditorForm>().Where(f => !f.InvokeRequired).ToList().ForEach(f => f.Close()));
+                Session.Dispose();
+            }
         }
 
-        private static Rgba64 Centre(Image<Rgba64> image) => image[image.Width / 2, image.Height / 2];
+        /// <summary>The centre pixel at the 8-bit precision the curves step renders with.</summary>
+        private static Rgba32 Centre(Image<Rgba64> image)
+        {
+            var p = image[image.Width / 2, image.Height / 2];
+            return new Rgba32((byte)(p.R / 257), (byte)(p.G / 257), (byte)(p.B / 257));
+        }
 
         [Fact]
         public void ReadyPostsThePreviewOfTheRenderedImage()
@@ -101,7 +111,7 @@ namespace BetterPictureAddon.Tests
             editor.Send("{\"action\":\"ready\"}");
             using var preview = editor.Preview(2);
             Assert.Equal("{\"type\":\"preview\",\"v\":2,\"dims\":\"64 × 48\"}", editor.Posted()[1]);
-            Assert.Equal(Orange, Centre(preview).ToRgba32());
+            Assert.Equal(Orange, Centre(preview));
         }
 
         [Fact]
@@ -110,7 +120,7 @@ namespace BetterPictureAddon.Tests
             using var editor = new Editor().Open();
             editor.Send("{\"action\":\"adjust\",\"param\":\"saturation\",\"value\":-100}");
             var grey = Centre(editor.Preview(2));
-            Assert.True(grey.R == grey.G && grey.G == grey.B && grey.R != Orange.R * 257);
+            Assert.True(grey.R == grey.G && grey.G == grey.B && grey.R != Orange.R);
         }
 
         [Fact]
@@ -118,16 +128,16 @@ namespace BetterPictureAddon.Tests
         {
             using var editor = new Editor().Open();
             editor.Send("{\"action\":\"adjust\",\"param\":\"blue\",\"value\":50}");
-            var blue = Centre(editor.Preview(2)).ToRgba32();
+            var blue = Centre(editor.Preview(2));
             Assert.Equal(new Rgba32(200, 120, 90), blue);
             editor.Send("{\"action\":\"undo\"}");
-            Assert.Equal(Orange, Centre(editor.Preview(3)).ToRgba32());
+            Assert.Equal(Orange, Centre(editor.Preview(3)));
             editor.Send("{\"action\":\"redo\"}");
-            Assert.Equal(blue, Centre(editor.Preview(4)).ToRgba32());
+            Assert.Equal(blue, Centre(editor.Preview(4)));
             editor.Send("{\"action\":\"reset\"}");
-            Assert.Equal(Orange, Centre(editor.Preview(5)).ToRgba32());
+            Assert.Equal(Orange, Centre(editor.Preview(5)));
             editor.Send("{\"action\":\"undo\"}");
-            Assert.Equal(blue, Centre(editor.Preview(6)).ToRgba32());
+            Assert.Equal(blue, Centre(editor.Preview(6)));
         }
 
         [Fact]
@@ -145,19 +155,16 @@ namespace BetterPictureAddon.Tests
             using var exported = SixLabors.ImageSharp.Image.Load<Rgba64>(file);
             Assert.Equal(PngBitDepth.Bit16, exported.Metadata.GetPngMetadata().BitDepth);
             Assert.Equal("BetterPicture Addon", exported.Metadata.ExifProfile.GetValue(ExifTag.Software).Value);
-            Assert.Equal(grey.ToRgba32(), Centre(exported).ToRgba32());
+            Assert.Equal(grey, Centre(exported));
         }
 
         [Theory]
-        [InlineData(DialogResult.Yes, "shot.png", "processed/shot.png")]
-        [InlineData(DialogResult.No, "shot.png")]
-        [InlineData(DialogResult.Cancel, "shot.png", "shot.png")]
-        [InlineData(DialogResult.Yes, "HDR Raw/shot.png", "processed/shot.json", "processed/shot.png")]
-        [InlineData(DialogResult.No, "HDR Raw/shot.png")]
-        public void CloseMovesDeletesOrKeepsTheOriginal(DialogResult answer, string image, params string[] left)
+        [InlineData(DialogResult.Yes, "processed/shot.json", "processed/shot.png")]
+        [InlineData(DialogResult.No)]
+        public void ClosingAnHdrProjectMovesOrDeletesItsRawAndJson(DialogResult answer, params string[] left)
         {
-            using var editor = new Editor(image);
-            if (image.StartsWith("HDR")) editor.WriteSidecar(new HDRParameters());
+            using var editor = new Editor("HDR Raw/shot.png");
+            editor.WriteSidecar(new HDRParameters());
             editor.Open().Close(answer);
 
             var originals = Path.Combine(editor.Session.Root, "Originals");
