@@ -522,25 +522,27 @@ namespace BetterPictureAddon
         /// <summary>
         /// This opens the other version of the image in a new editor and closes this one.
         /// _isSwitchingFile is set first, so FormClosing skips the HDR save. The new form is
-        /// created on a pool thread after 200 ms, so the Close below runs first. It is sent to
-        /// the UI thread's context, taken here, so the window is built on the UI thread (under
-        /// Mono a form that was never shown is not among the open forms to invoke through).
+        /// created on a pool thread after 200 ms, so the Close below runs first. It is invoked
+        /// through the first open form so the window is built on the UI thread.
         /// </summary>
         private void SwitchToEditor(string imagePath)
         {
             _isSwitchingFile = true;
-            var uiContext = System.Threading.SynchronizationContext.Current;
 
             // Prozess mit einer startvorbereitung starten
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
                 System.Threading.Thread.Sleep(200);
-                // Das neue Fenster auf dem Haupt UI Thread aufrufen
-                uiContext.Send(__ =>
+                // Die main Form finden und das neue fenster auf dem Haupt UI Thread aufrufen 
+                var mainForm = Application.OpenForms.Cast<Form>().FirstOrDefault();
+                if (mainForm != null)
                 {
-                    var newEditor = new EditorForm(_host, imagePath, _savePathEdited, _savePathProcessed, _savePathHdrRaw, _savePathHdrConfig, _addonExecutionPath, _addonDataPath);
-                    newEditor.Show();
-                }, null);
+                    mainForm.Invoke(new Action(() =>
+                    {
+                        var newEditor = new EditorForm(_host, imagePath, _savePathEdited, _savePathProcessed, _savePathHdrRaw, _savePathHdrConfig, _addonExecutionPath, _addonDataPath);
+                        newEditor.Show();
+                    }));
+                }
             });
 
             // Aktuelles editor Fenster schließen 

@@ -58,7 +58,7 @@ namespace SCOverlay.Host
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 Application.ThreadException += (s, e) => LogError("Unhandled add-on exception", e.Exception);
                 _window = new OverlayWindow(this);
-                _ = _window.Handle;
+                _window.Show();
                 Guard(() => addon.Initialize(this));
                 PrintMenu();
                 started.Set();
@@ -203,8 +203,8 @@ namespace SCOverlay.Host
     }
 
     /// <summary>
-    /// The host's overlay window: an invisible form that owns the UI thread's handle and prints
-    /// what the real overlay would show.
+    /// The host's overlay window: the first open form, as a host's overlay is, kept off screen
+    /// and out of captures; it prints what the real overlay would show.
     /// </summary>
     public class OverlayWindow : Form, IOverlayWindow
     {
@@ -215,6 +215,9 @@ namespace SCOverlay.Host
             _host = host;
             Text = "SCOverlay";
             ShowInTaskbar = false;
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.Manual;
+            Bounds = new Rectangle(-100, -100, 1, 1);
         }
 
         public void SetMousePassthrough(bool enabled) => _host.Print(enabled ? "[passthrough] on" : "[passthrough] off");
