@@ -1,4 +1,5 @@
 using System.Drawing;
+using BetterPictureAddon.Editor.UI;
 using SCOverlay.API;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -29,9 +30,7 @@ namespace BetterPictureAddon.UI
             Text = host.T("bp.menu.gallery");
             Size = new Size(960, 680);
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = host.Theme_Background_Opaque;
-            ForeColor = host.Theme_Text;
-            Font = host.Theme_TextFont;
+            HoloUI.ApplyTheme(this, host);
 
             _listView = new ListView
             {

@@ -1,5 +1,6 @@
 using System.Drawing;
 using BetterPictureAddon.Rendering;
+using BetterPictureAddon.Editor.UI;
 using SCOverlay.API;
 
 namespace BetterPictureAddon.UI
@@ -37,9 +38,7 @@ namespace BetterPictureAddon.UI
             Text = host.T("bp.settings.window_title");
             Size = new Size(640, 660);
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = host.Theme_Background_Opaque;
-            ForeColor = host.Theme_Text;
-            Font = host.Theme_TextFont;
+            HoloUI.ApplyTheme(this, host);
 
             AddGroup("bp.settings.group.paths");
             _originalsBox = AddPathRow("bp.settings.label.originals", "bp.settings.tooltip.paths", addon.SavePathOriginals);
