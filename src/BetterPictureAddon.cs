@@ -252,8 +252,8 @@ namespace BetterPictureAddon
             {
                 if (_isBarInteractive)
                     _host.Window.SetMousePassthrough(false);
-                 _photoModeBar?.Show();
                 _gridForm?.Show();
+                 _photoModeBar?.Show();
                 // ADDED: Show forms again.
                 _activeThumbnails.ForEach(f => f.Show());
 
