@@ -3,56 +3,48 @@ using System.Drawing;
 namespace BetterPictureAddon.PhotoMode
 {
     /// <summary>
-    /// A borderless topmost window over a whole screen that shows only the composition guide;
-    /// the rest is the transparency key, so the game shows (and takes clicks) through it.
+    /// A borderless topmost window over a whole screen that consists only of the composition
+    /// guide: its region is the guide's lines in the guide colour, so the game shows (and takes
+    /// clicks) everywhere else.
     /// </summary>
     public class CompositionGridForm : Form
     {
-        private readonly CompositionGuide _guide;
-        private readonly Color _color;
-
         public CompositionGridForm(CompositionGuide guide, Color color, Screen screen)
         {
-            _guide = guide;
-            _color = color;
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             TopMost = true;
             StartPosition = FormStartPosition.Manual;
             Bounds = screen.Bounds;
-            // Magenta is none of the guide colours the settings offer.
-            BackColor = Color.Magenta;
-            TransparencyKey = Color.Magenta;
+            BackColor = color;
+            Region = GuideRegion(guide, screen.Bounds.Width, screen.Bounds.Height);
         }
 
         protected override bool ShowWithoutActivation => true;
 
-        protected override void OnPaint(PaintEventArgs e)
+        /// <summary>Rule-of-thirds lines for Grid, a bracket in each corner for Corners, nothing for None.</summary>
+        private static Region GuideRegion(CompositionGuide guide, int w, int h)
         {
-            base.OnPaint(e);
-            var w = ClientSize.Width;
-            var h = ClientSize.Height;
-            // Drawn without anti-aliasing: blended edges would show the key colour.
-            using var brush = new SolidBrush(_color);
-            if (_guide == CompositionGuide.Grid)
+            var region = new Region(Rectangle.Empty);
+            if (guide == CompositionGuide.Grid)
             {
-                // Rule of thirds: two vertical and two horizontal lines.
                 for (int i = 1; i <= 2; i++)
                 {
-                    e.Graphics.FillRectangle(brush, w * i / 3, 0, 1, h);
-                    e.Graphics.FillRectangle(brush, 0, h * i / 3, w, 1);
+                    region.Union(new Rectangle(w * i / 3, 0, 1, h));
+                    region.Union(new Rectangle(0, h * i / 3, w, 1));
                 }
             }
-            else if (_guide == CompositionGuide.Corners)
+            else if (guide == CompositionGuide.Corners)
             {
                 // An L-shaped bracket in each corner, opening towards the middle.
                 int inset = 40, length = Math.Min(w, h) / 10, thickness = 3;
                 foreach (var (x, y, right, down) in new[] { (inset, inset, true, true), (w - inset, inset, false, true), (inset, h - inset, true, false), (w - inset, h - inset, false, false) })
                 {
-                    e.Graphics.FillRectangle(brush, right ? x : x - length, down ? y : y - thickness, length, thickness);
-                    e.Graphics.FillRectangle(brush, right ? x : x - thickness, down ? y : y - length, thickness, length);
+                    region.Union(new Rectangle(right ? x : x - length, down ? y : y - thickness, length, thickness));
+                    region.Union(new Rectangle(right ? x : x - thickness, down ? y : y - length, thickness, length));
                 }
             }
+            return region;
         }
     }
 }

@@ -100,15 +100,11 @@ namespace BetterPictureAddon.Tests
         public void GridDrawsTheGuideFromTheSettingsInItsColour(string guide, string color) => InPhotoMode((session, bar) =>
         {
             var grid = session.WaitForForm<CompositionGridForm>();
-            using var bitmap = new Bitmap(grid.Width, grid.Height);
-            session.Host.Invoke(() => grid.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size)));
-            int w = bitmap.Width, h = bitmap.Height;
-            var thirds = bitmap.GetPixel(w / 3, h / 2).ToArgb();
-            var corner = bitmap.GetPixel(41, 41).ToArgb();
-            var key = grid.TransparencyKey.ToArgb();
-            Assert.Equal(guide == "Grid" ? Color.FromName(color).ToArgb() : key, thirds);
-            Assert.Equal(guide == "Corners" ? Color.FromName(color).ToArgb() : key, corner);
-            Assert.Equal(key, bitmap.GetPixel(w / 2, h / 2).ToArgb());
+            Assert.Equal(Color.FromName(color).ToArgb(), grid.BackColor.ToArgb());
+            int w = grid.Width, h = grid.Height;
+            Assert.Equal(guide == "Grid", grid.Region.IsVisible(w / 3, h / 2));
+            Assert.Equal(guide == "Corners", grid.Region.IsVisible(41, 41));
+            Assert.False(grid.Region.IsVisible(w / 2, h / 2));
         }, ("BP_GuideType", guide), ("BP_GuideColor", color));
     }
 }
