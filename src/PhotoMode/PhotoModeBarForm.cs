@@ -21,9 +21,7 @@ namespace BetterPictureAddon.PhotoMode
             ShowInTaskbar = false;
             TopMost = true;
             StartPosition = FormStartPosition.Manual;
-            BackColor = host.Theme_Background_Opaque;
-            ForeColor = host.Theme_Text;
-            Font = host.Theme_TextFont;
+            HoloUI.ApplyTheme(this, host);
 
             var captureButton = new HoloButton
             {

@@ -1,4 +1,5 @@
 using System.Drawing;
+using BetterPictureAddon.Editor.UI;
 using SCOverlay.API;
 
 namespace BetterPictureAddon.UI
@@ -17,9 +18,7 @@ namespace BetterPictureAddon.UI
             ShowInTaskbar = false;
             TopMost = true;
             StartPosition = FormStartPosition.Manual;
-            BackColor = host.Theme_Background_Opaque;
-            ForeColor = host.Theme_Text;
-            Font = host.Theme_TextFont;
+            HoloUI.ApplyTheme(this, host);
             Size = new Size(220, 72);
             var workingArea = Screen.PrimaryScreen!.WorkingArea;
             Location = new Point(workingArea.Right - Width - 20, workingArea.Bottom - Height - 20);
