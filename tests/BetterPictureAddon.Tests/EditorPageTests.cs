@@ -191,7 +191,7 @@ namespace BetterPictureAddon.Tests
 
             File.Delete(editor.Sidecar);
             editor.Close(DialogResult.Cancel);
-            HostSession.WaitFor(() => File.Exists(editor.Sidecar), "the sidecar to be written");
+            HostSession.WaitFor(() => File.Exists(editor.Sidecar) && new FileInfo(editor.Sidecar).Length > 0, "the sidecar to be written");
             Assert.Equal(2f, JsonSerializer.Deserialize<EditorHistoryState>(File.ReadAllText(editor.Sidecar)).HdrParameters.Exposure);
         }
     }

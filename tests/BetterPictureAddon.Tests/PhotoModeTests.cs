@@ -15,15 +15,6 @@ namespace BetterPictureAddon.Tests
         private static void InPhotoMode(Action<HostSession, PhotoModeBarForm> test, params (string, string)[] settings)
         {
             using var session = new HostSession(settings);
-            // Mono's WindowsFormsSynchronizationContext posts await continuations through one
-            // static control, made on the process's first UI thread; each session has its own, so
-            // the capture's await would never resume after the first session without this.
-            session.Host.Invoke(() =>
-            {
-                var control = new Control();
-                control.CreateControl();
-                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, control);
-            });
             session.Host.Execute("1");
             session.Host.Execute("1");
             var bar = session.WaitForForm<PhotoModeBarForm>();

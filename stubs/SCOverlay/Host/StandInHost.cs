@@ -19,7 +19,13 @@ namespace SCOverlay.Host
         private IDictionary<string, (string en, string de)> _texts = new Dictionary<string, (string en, string de)>();
         private IAddon? _exclusiveHolder;
         private OverlayWindow? _window;
-        private Thread? _uiThread;
+
+        // The process's one UI thread, as a host program has one, shared by every StandInHost the
+        // process starts (tests start many). Mono's WindowsFormsSynchronizationContext posts await
+        // continuations through a control made on the first UI thread, so on a second UI thread
+        // they would run on the first.
+        private static Control? _uiThread;
+        private static StandInHost? _started;
 
         public IAddon? Addon { get; private set; }
         public IOverlayWindow Window => _window!;
@@ -47,26 +53,42 @@ namespace SCOverlay.Host
             return (IAddon)Activator.CreateInstance(type)!;
         }
 
-        /// <summary>Starts the UI thread with the overlay window, initializes the add-on on it and shows the menu.</summary>
+        /// <summary>Opens the overlay window on the UI thread, initializes the add-on there and shows the menu.</summary>
         public void Start(IAddon addon)
         {
             Addon = addon;
             _texts = addon.GetLocalizations() ?? _texts;
-            using var started = new ManualResetEventSlim();
-            _uiThread = new Thread(() =>
+            _started = this;
+            UiThread().Invoke(new Action(() =>
             {
-                Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-                Application.ThreadException += (s, e) => LogError("Unhandled add-on exception", e.Exception);
                 _window = new OverlayWindow(this);
                 _window.Show();
                 Guard(() => addon.Initialize(this));
                 PrintMenu();
-                started.Set();
-                Application.Run();
-            });
-            _uiThread.SetApartmentState(ApartmentState.STA);
-            _uiThread.Start();
-            started.Wait();
+            }));
+        }
+
+        /// <summary>Starts the UI thread and its message loop at the first call; unhandled exceptions there are logged.</summary>
+        private static Control UiThread()
+        {
+            lock (typeof(StandInHost))
+            {
+                if (_uiThread != null) return _uiThread;
+                using var started = new ManualResetEventSlim();
+                var thread = new Thread(() =>
+                {
+                    Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+                    Application.ThreadException += (s, e) => _started?.LogError("Unhandled add-on exception", e.Exception);
+                    _uiThread = new Control();
+                    _uiThread.CreateControl();
+                    started.Set();
+                    Application.Run();
+                }) { IsBackground = true };
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                started.Wait();
+                return _uiThread!;
+            }
         }
 
         /// <summary>Reads commands until "quit" or the end of input, each run on the UI thread.</summary>
@@ -78,7 +100,6 @@ namespace SCOverlay.Host
                 if (line.Trim().Length > 0) Post(line);
             }
             Execute("quit");
-            _uiThread?.Join(5000);
         }
 
         /// <summary>Runs a command on the UI thread without waiting for it (a dialog it opens may stay open).</summary>
@@ -105,7 +126,7 @@ namespace SCOverlay.Host
                 case "fetch": Guard(() => Fetch(argument)); break;
                 case "quit":
                     Guard(() => Addon!.Shutdown());
-                    Application.ExitThread();
+                    foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
                     break;
                 default:
                     if (int.TryParse(parts[0], out var number)) Click(number);
