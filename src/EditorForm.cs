@@ -74,6 +74,7 @@ namespace BetterPictureAddon
         private CollapsiblePanel _hdrPanel;
         private HdrTonemappingPanel _hdrTonemappingControl;
         private bool _isApplyingChange;
+        private bool _isRendering;
         private readonly System.Windows.Forms.Timer _hdrDebounceTimer;
         private readonly System.Windows.Forms.Timer _creativeDebounceTimer;
         private readonly PresetManager _presetManager;
@@ -763,22 +764,24 @@ namespace BetterPictureAddon
         }
         /// <summary>
         /// This renders the adjustments and updates the picture box, histogram and web preview. A
-        /// call made while a render is running returns at once and is dropped, not queued. The flag
-        /// is also shared with preset and reset application.
+        /// call made while a render is running restarts the debounce, so it renders after that
+        /// render. Calls made while a reset or preset writes its values return at once.
         /// </summary>
         private async void ApplyCreativeAdjustments()
         {
             if (_isApplyingChange) return;
-            _isApplyingChange = true;
+            if (_isRendering) { TriggerCreativeRender(); return; }
+            _isRendering = true;
 
             try
             {
                 Cursor = Cursors.WaitCursor;
                 var currentState = GetCurrentStateAsEditorState();
-                _processedImage?.Dispose(); // Alte Version des Bildes freigeben
                 // The adjustments run on a pool thread from _baseImage. The previous
-                // _processedImage is disposed before the new one is assigned.
+                // _processedImage stays in place, for export, until the new one replaces it.
+                var previousImage = _processedImage;
                 _processedImage = await Task.Run(() => _imageProcessor.ApplyAdjustments(_baseImage, currentState, true));
+                previousImage?.Dispose(); // Alte Version des Bildes freigeben
                 Image<Rgba32> displayImage = await Task.Run(() =>
                 {
                     // The watermark is drawn only onto the 8-bit display copy. _processedImage
@@ -811,7 +814,7 @@ namespace BetterPictureAddon
                 {
                     Invoke(new Action(() => Cursor = Cursors.Default));
                 }
-                _isApplyingChange = false;
+                _isRendering = false;
             }
         }
 
@@ -1434,7 +1437,7 @@ namespace BetterPictureAddon
             {
                 _watermarkManager.HandleMouseMove(e, _pictureBox.ClientSize, new SixLabors.ImageSharp.Size(_baseImage.Width, _baseImage.Height));
                 // Dragging renders on every move so the watermark tracks the cursor. Overlapping
-                // renders are dropped by the guard in ApplyCreativeAdjustments.
+                // renders are deferred by the guard in ApplyCreativeAdjustments.
                 ApplyCreativeAdjustments(); // Direkter Aufruf (also NICHT entprellt), damit das Wasserzeichen flüssig der Maus folgt
             }
             UpdatePixelValueLabel(e.Location);

@@ -158,6 +158,41 @@ namespace BetterPictureAddon.Tests
             Assert.Equal(grey, Centre(exported));
         }
 
+        /// <summary>A full-HD image in the editor, with a vignette adjustment whose render runs, which the editor shows with the wait cursor.</summary>
+        private static Editor WhileAVignetteRenders()
+        {
+            var editor = new Editor();
+            HostSession.SavePng(editor.Image, Orange, 1920, 1080);
+            editor.Open().Send("{\"action\":\"adjust\",\"param\":\"vignette\",\"value\":100}");
+            var form = editor.Session.WaitForForm<EditorForm>();
+            var rendering = false;
+            HostSession.WaitFor(() => { editor.Session.Host.Invoke(() => rendering = form.Cursor == Cursors.WaitCursor); return rendering; }, "the render");
+            return editor;
+        }
+
+        [Fact]
+        public void ExportDuringARenderSavesTheLastFinishedRender()
+        {
+            using var editor = WhileAVignetteRenders();
+            editor.Send("{\"action\":\"export\"}");
+            var edited = Path.Combine(editor.Session.Root, "Edited");
+            HostSession.WaitFor(() => Directory.Exists(edited) && Directory.GetFiles(edited).Any(), "the export");
+        }
+
+        [Fact]
+        public void AnAdjustmentDuringARenderReachesTheSettledPreview()
+        {
+            using var editor = WhileAVignetteRenders();
+            editor.Send("{\"action\":\"adjust\",\"param\":\"red\",\"value\":80}");
+            using var settled = editor.Preview(3);
+            editor.Send("{\"action\":\"undo\"}");
+            editor.Preview(4).Dispose();
+            editor.Send("{\"action\":\"redo\"}");
+            using var again = editor.Preview(5);
+            Assert.Equal(Centre(again), Centre(settled));
+            Assert.Equal(again[0, 0], settled[0, 0]);
+        }
+
         [Theory]
         [InlineData(DialogResult.Yes, "processed/shot.json", "processed/shot.png")]
         [InlineData(DialogResult.No)]
