@@ -244,8 +244,11 @@ namespace BetterPictureAddon
             }
 
             // Forms are restored only after the capture has returned. If TakeScreenshotAsync
-            // throws, they stay hidden, because this is an async void handler with no try/finally.
-            var captureResult = await _captureService.TakeScreenshotAsync(CaptureModeSetting, GlobalHdrParameters, _selectedMonitor);
+            // throws, the error is logged here, as nothing observes an async void handler, and
+            // they are restored all the same.
+            CaptureResult? captureResult = null;
+            try { captureResult = await _captureService.TakeScreenshotAsync(CaptureModeSetting, GlobalHdrParameters, _selectedMonitor); }
+            catch (Exception ex) { _host.LogError("[BetterPicture] Screen capture failed.", ex); }
 
             // --- e) Wiederanzeigen ---
             if (_isPhotoModeActive)
@@ -364,9 +367,9 @@ namespace BetterPictureAddon
                             }));
                             
                             // The thumbnail is passed through an in-memory BMP to turn the
-                            // ImageSharp image into a System.Drawing Bitmap. The Bitmap is created
-                            // before the stream is disposed at the end of this scope.
-                            using var stream = new MemoryStream(); 
+                            // ImageSharp image into a System.Drawing Bitmap. The stream stays open,
+                            // because GDI+ reads from it for as long as the Bitmap lives.
+                            var stream = new MemoryStream(); 
                             thumbDataImage.SaveAsBmp(stream);
                             stream.Position = 0;
                             var thumbnailImage = new Bitmap(stream);
@@ -434,7 +437,7 @@ namespace BetterPictureAddon
             if (_host == null) return;
             var existingForm = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<SettingsForm>(System.Windows.Forms.Application.OpenForms));
             if (existingForm != null) { existingForm.Activate(); return; }
-            var settingsForm = new SettingsForm(_host, this);
+            using var settingsForm = new SettingsForm(_host, this);
             
             // Wir lauschen auf das spezifische SettingsClosed-Event.
             settingsForm.SettingsClosed += (bool saved) =>
