@@ -78,6 +78,25 @@ namespace BetterPictureAddon.Tests
         }
 
         [Fact]
+        public void AutoAdjustGivesACurveThatDarkensShadowsAndBrightensHighlights()
+        {
+            using var session = new HostSession();
+            var editor = OpenEditor(session, Path.Combine(session.Root, "Originals", "shot.png"));
+            // The page has no Auto-Adjust button; the editor's own handler runs it.
+            CurvesControl curve = null;
+            var autoAdjust = typeof(EditorForm).GetMethod("AutoAdjust_Click", BindingFlags.NonPublic | BindingFlags.Instance);
+            session.Host.Invoke(() =>
+            {
+                curve = AllControls(editor).OfType<CurvesControl>().Single();
+                autoAdjust.Invoke(editor, new object[] { editor, EventArgs.Empty });
+            });
+            byte[] lut = null;
+            HostSession.WaitFor(() => { session.Host.Invoke(() => lut = curve.GetLUT()); return lut[64] != 64; }, "the analysed curve");
+            Assert.True(lut[64] < 64 && lut[191] > 191, $"{lut[64]}, {lut[191]}");
+            session.Host.Invoke(editor.Close);
+        }
+
+        [Fact]
         public void HdrPanelGivesBackTheParametersItWasGivenAndASliderChangesOnlyItsOwn()
         {
             using var session = new HostSession();

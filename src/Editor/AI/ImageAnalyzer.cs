@@ -56,7 +56,7 @@ public class ImageAnalyzer
         var curvePoints = new List<PointF>
         {
             new PointF(0, 1), new PointF(0.25f, 1 - (0.25f - contrastAmount)),
-            new PointF(0.75f, 0.25f + contrastAmount), new PointF(1, 0)
+            new PointF(0.75f, 0.25f - contrastAmount), new PointF(1, 0)
         };
         // Within ±0.05 of the target, no midpoint is added and the curve keeps only four points.
         if (Math.Abs(diff) > 0.05) curvePoints.Add(new PointF(0.5f, 0.5f - diff * 0.3f));
