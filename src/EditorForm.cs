@@ -331,7 +331,7 @@ namespace BetterPictureAddon
                     // The grab band is 7 px scaled by the host DPI factor. For example, DpiScale
                     // 1.5 gives (int)10.5 = 10 px.
                     int e = (int)(7f * (_host?.DpiScale ?? 1f));
-                    int lp = m.LParam.ToInt32();
+                    int lp = unchecked((int)m.LParam.ToInt64());
                     // lParam holds screen coordinates as two signed 16-bit values. The cast to
                     // short keeps negative coordinates on monitors left of or above the primary
                     // one.
@@ -874,7 +874,10 @@ namespace BetterPictureAddon
 
         private void BuildPresetsUI()
         {
+            // The old buttons are disposed, so rebuilding does not leak their handles.
+            var oldButtons = _presetsContentPanel.Controls.Cast<Control>().ToList();
             _presetsContentPanel.Controls.Clear();
+            oldButtons.ForEach(b => b.Dispose());
             foreach (var preset in _presetManager.Presets)
             {
                 var isActive = preset.Name == _activePresetName;
@@ -1239,12 +1242,12 @@ namespace BetterPictureAddon
 
         /// <summary>
         /// This exports the processed image with EXIF data and the watermark to the edited folder.
-        /// The button stays disabled until the export finishes, so a second click cannot start a
-        /// parallel save.
+        /// The button stays disabled until the export finishes, so neither a second click nor the
+        /// page's export can start a parallel save.
         /// </summary>
         private async void SaveButton_Click(object sender, EventArgs e)
         {
-            if (_processedImage == null) return;
+            if (_processedImage == null || !_saveButton.Enabled) return;
 
             _saveButton.Enabled = false;
             Cursor = Cursors.WaitCursor;

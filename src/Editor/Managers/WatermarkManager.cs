@@ -89,7 +89,9 @@ public class WatermarkManager
         using var openFileDialog = new OpenFileDialog { Filter = "PNG Images|*.png" };
         if (openFileDialog.ShowDialog() == DialogResult.OK)
         {
-            // Choosing an image clears the text; only one kind is active at a time.
+            // Choosing an image clears the text; only one kind is active at a time. A previous
+            // image is disposed.
+            _image?.Dispose();
             _image = SixLabors.ImageSharp.Image.Load<Rgba32>(openFileDialog.FileName);
             _text = null;
         }
