@@ -84,7 +84,7 @@ namespace BetterPictureAddon.Editor.UI
 
             // The UI is copied into _parameters first. Otherwise, values typed or dragged since
             // the last load would not be saved.
-            _saveButton.Click += (s, e) => { UpdateParametersFromUI(); SaveParametersToFile(); this.Close(); };
+            _saveButton.Click += (s, e) => { UpdateParametersFromUI(); if (SaveParametersToFile()) this.Close(); };
             _loadButton.Click += (s, e) => { ImportParameters(); };
             _exportButton.Click += (s, e) => { ExportParameters(); };
             // Reset replaces the parameters with a fresh default instance and does nothing on disk
@@ -217,18 +217,19 @@ namespace BetterPictureAddon.Editor.UI
         }
 
         /// <summary>
-        /// Errors are logged and swallowed. The Save button closes the dialog even when writing
+        /// Errors are logged and give false, so the Save button keeps the dialog open when writing
         /// fails.
         /// </summary>
-        private void SaveParametersToFile()
+        private bool SaveParametersToFile()
         {
             try
             {
                 var options = new JsonSerializerOptions { WriteIndented = true };
                 string json = JsonSerializer.Serialize(_parameters, options);
                 File.WriteAllText(_settingsFilePath, json);
+                return true;
             }
-            catch (Exception ex) { _host.LogError("Fehler beim Speichern der globalen HDR-Einstellungen.", ex); }
+            catch (Exception ex) { _host.LogError("Fehler beim Speichern der globalen HDR-Einstellungen.", ex); return false; }
         }
 
         private void ExportParameters()
@@ -242,8 +243,8 @@ namespace BetterPictureAddon.Editor.UI
                     UpdateParametersFromUI();
                     var options = new JsonSerializerOptions { WriteIndented = true };
                     string json = JsonSerializer.Serialize(_parameters, options);
-                    // Unlike Save and Load, a write failure here is not caught.
-                    File.WriteAllText(saveFileDialog.FileName, json);
+                    try { File.WriteAllText(saveFileDialog.FileName, json); }
+                    catch (Exception ex) { MessageBox.Show("Die Datei konnte nicht geschrieben werden: " + ex.Message); }
                 }
             }
         }
