@@ -36,7 +36,7 @@ namespace BetterPictureAddon
         private string? _feedbackLogoPath;
         private System.Threading.Tasks.Task? _processingTask;
 
-        // ADDED: An invisible control to marshal events from background threads to the UI thread
+        // An invisible control to marshal events from background threads to the UI thread
         private System.Windows.Forms.Control? _uiThreadInvoker;
         private readonly List<ThumbnailForm> _activeThumbnails = new List<ThumbnailForm>();
         
@@ -48,7 +48,7 @@ namespace BetterPictureAddon
 
         public string SavePathOriginals { get; private set; } = "";
         public string SavePathEdited { get; private set; } = "";
-        public string SavePathProcessed { get; private set; } = ""; // NEU: Pfad für den Finalisierungs-Speicherort
+        public string SavePathProcessed { get; private set; } = ""; // Pfad für den Finalisierungs-Speicherort
         public int SaveQuality { get; private set; } = 100;
         public CaptureMode CaptureModeSetting { get; private set; } = CaptureMode.Auto;
         private CompositionGuide _guideType = CompositionGuide.Grid;
@@ -57,7 +57,7 @@ namespace BetterPictureAddon
         private const int MOUSEEVENTF_LEFTDOWN = 0x02;
         private const int MOUSEEVENTF_LEFTUP = 0x04;
 
-        // NEU: Globale HDR-Einstellungen
+        // Globale HDR-Einstellungen
         public string SavePathHdrRaw { get; private set; } = "";
         public string SavePathHdrConfig { get; private set; } = "";
         public bool IsNonDestructiveHdrEnabled { get; private set; } = false;
@@ -83,7 +83,7 @@ namespace BetterPictureAddon
             _captureService = new CaptureService(_host);
             _addonPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? "";
             
-            // ADDED: Get the system's AppData\Roaming path for persistent storage
+            // Get the system's AppData\Roaming path for persistent storage
             var roamingPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             AddonDataPath = Path.Combine(roamingPath, "SCOverlay", "AddonData", Name);
             Directory.CreateDirectory(AddonDataPath);
@@ -98,11 +98,11 @@ namespace BetterPictureAddon
 
             InitializeSoundPlayer();
             
-            // ADDED: Create the UI marshaling control here.
+            // Create the UI marshaling control here.
             _uiThreadInvoker = new System.Windows.Forms.Control();
             _uiThreadInvoker.CreateControl();
 
-            // ADDED: Start the persistent background task for processing screenshots.
+            // Start the persistent background task for processing screenshots.
             _processingTask = Task.Run(ProcessCaptureQueue);
 
             // Settings must be loaded before a capture can run; the hotkey registered below
@@ -147,7 +147,7 @@ namespace BetterPictureAddon
             // follows Originals.
             SavePathProcessed = _host.GetSetting("BP_SavePath_Processed", Path.Combine(SavePathOriginals, "processed"));
             
-            // NEU: Pfade für HDR-Daten laden
+            // Pfade für HDR-Daten laden
             SavePathHdrRaw = _host.GetSetting("BP_SavePath_HdrRaw", Path.Combine(SavePathOriginals, "HDR Raw"));
             SavePathHdrConfig = Path.Combine(SavePathOriginals, "HDR Raw Config");
             IsNonDestructiveHdrEnabled = bool.TryParse(_host.GetSetting("BP_IsNonDestructiveHdrEnabled", "false"), out var hdrVal) && hdrVal;
@@ -233,7 +233,7 @@ namespace BetterPictureAddon
             {
                 if (_isBarInteractive)
                     _host.Window.SetMousePassthrough(true);
-                // ADDED: Hide all forms that might be captured.
+                // Hide all forms that might be captured.
                 _activeThumbnails.ForEach(f => f.Hide());
                 _photoModeBar?.Hide();
                 _gridForm?.Hide();
@@ -250,14 +250,14 @@ namespace BetterPictureAddon
             try { captureResult = await _captureService.TakeScreenshotAsync(CaptureModeSetting, GlobalHdrParameters, _selectedMonitor); }
             catch (Exception ex) { _host.LogError("[BetterPicture] Screen capture failed.", ex); }
 
-            // --- e) Wiederanzeigen ---
+            // --- Wiederanzeigen ---
             if (_isPhotoModeActive)
             {
                 if (_isBarInteractive)
                     _host.Window.SetMousePassthrough(false);
                 _gridForm?.Show();
                  _photoModeBar?.Show();
-                // ADDED: Show forms again.
+                // Show forms again.
                 _activeThumbnails.ForEach(f => f.Show());
 
             }
@@ -467,7 +467,7 @@ namespace BetterPictureAddon
             {
                 _host.HideMenu();
                 hdrSettingsForm.ShowDialog();
-                ReloadGlobalHdrSettings(); // NEU: Einstellungen beim Schließen neu laden
+                ReloadGlobalHdrSettings(); // Einstellungen beim Schließen neu laden
             }
             GoBack();
         }
@@ -554,7 +554,7 @@ namespace BetterPictureAddon
             _host.InvalidateOverlay();
             _host.HideMenu();
             
-            // ADDED: Block game inputs and ensure passthrough is off initially.
+            // Block game inputs and ensure passthrough is off initially.
             _host.BlockGameInput(true);
             _host.Window.SetMousePassthrough(false);
             
@@ -592,7 +592,7 @@ namespace BetterPictureAddon
             _host.Window.HideFilterOverlay();
             _host.Window.SetMousePassthrough(false);
             
-            // ADDED: Restore game controls and cursor
+            // Restore game controls and cursor
             _host.BlockGameInput(false);
             System.Windows.Forms.Cursor.Show();
         }

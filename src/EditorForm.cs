@@ -1460,7 +1460,7 @@ namespace BetterPictureAddon
         /// <summary>
         /// Saves the given image to a new timestamped file in the target directory.
         /// Returns the full path of the saved file, or null on failure.
-        /// Watermarking is now applied *before* calling this method.
+        /// The watermark is applied before this method is called.
         /// </summary>
         private string SaveImage(Image<Rgba64> screenshot, string prefix, string targetFolder, string format, int quality)
         {
