@@ -519,9 +519,9 @@ namespace BetterPictureAddon
             else
             {
                 _host.BlockGameInput(false);
-                // Maus in die Mitte des primären Monitors (außerhalb des Panels) setzen
-                var primaryScreen = System.Windows.Forms.Screen.FromControl(_photoModeBar);
-                System.Windows.Forms.Cursor.Position = new System.Drawing.Point(primaryScreen.Bounds.Left + (primaryScreen.Bounds.Width / 2), primaryScreen.Bounds.Top + (primaryScreen.Bounds.Height / 2));
+                // Maus in die Mitte des Monitors der Leiste (außerhalb des Panels) setzen
+                var barScreen = System.Windows.Forms.Screen.FromControl(_photoModeBar);
+                System.Windows.Forms.Cursor.Position = new System.Drawing.Point(barScreen.Bounds.Left + (barScreen.Bounds.Width / 2), barScreen.Bounds.Top + (barScreen.Bounds.Height / 2));
                 System.Windows.Forms.Cursor.Hide();
                 SimulateLeftClick();
             }

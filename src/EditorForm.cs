@@ -113,7 +113,7 @@ namespace BetterPictureAddon
         private Label _pixelValueLabel;
         private bool _isSwitchingFile;
         private Microsoft.Web.WebView2.WinForms.WebView2 _webView;
-        private Microsoft.Web.WebView2.Core.CoreWebView2Environment _cwEnv;
+        private Microsoft.Web.WebView2.Core.CoreWebView2Environment _webViewEnvironment;
         private volatile byte[] _previewPng;
         private int _previewVersion;
         private Button _btnSwitchVersion;
@@ -147,7 +147,7 @@ namespace BetterPictureAddon
                 var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
                     null, userData);
                 await _webView.EnsureCoreWebView2Async(env);
-                _cwEnv = env;
+                _webViewEnvironment = env;
 
                 _webView.CoreWebView2.WebMessageReceived += OnWebMessage;
 
@@ -258,7 +258,7 @@ namespace BetterPictureAddon
                 // Returning without setting e.Response leaves the request to WebView2's normal
                 // handling. This happens until the first preview has been rendered or the
                 // environment exists.
-                if (png == null || _cwEnv == null) return;
+                if (png == null || _webViewEnvironment == null) return;
                 // The filter ends in a wildcard, so URLs with a query such as "preview.png?v=3"
                 // also reach this handler. The page can use the version number to force a new
                 // fetch.
@@ -267,7 +267,7 @@ namespace BetterPictureAddon
                 // no-cache makes the page reload the bytes for every version instead of showing a
                 // cached older preview.
                 var headers = "Content-Type: image/png\r\nCache-Control: no-cache";
-                e.Response = _cwEnv.CreateWebResourceResponse(ms, 200, "OK", headers);
+                e.Response = _webViewEnvironment.CreateWebResourceResponse(ms, 200, "OK", headers);
             }
             catch (Exception ex) { _host.LogError("[BetterPicture] Preview-Request-Fehler.", ex); }
         }
@@ -330,14 +330,14 @@ namespace BetterPictureAddon
                 {
                     // The grab band is 7 px scaled by the host DPI factor. For example, DpiScale
                     // 1.5 gives (int)10.5 = 10 px.
-                    int e = (int)(7f * (_host?.DpiScale ?? 1f));
+                    int band = (int)(7f * (_host?.DpiScale ?? 1f));
                     int lp = unchecked((int)m.LParam.ToInt64());
                     // lParam holds screen coordinates as two signed 16-bit values. The cast to
                     // short keeps negative coordinates on monitors left of or above the primary
                     // one.
                     var p = PointToClient(new Point((short)(lp & 0xFFFF), (short)((lp >> 16) & 0xFFFF)));
-                    bool l = p.X <= e, r = p.X >= ClientSize.Width - e;
-                    bool t = p.Y <= e, b = p.Y >= ClientSize.Height - e;
+                    bool l = p.X <= band, r = p.X >= ClientSize.Width - band;
+                    bool t = p.Y <= band, b = p.Y >= ClientSize.Height - band;
                     // Corners are tested before edges, so a point inside both bands resizes
                     // diagonally.
                     if (t && l) { m.Result = (IntPtr)HTTOPLEFT; return; }
@@ -472,9 +472,9 @@ namespace BetterPictureAddon
             if (_isHdrProject)
             {
                 var originalsPath = Path.Combine(Path.GetDirectoryName(_savePathEdited) ?? "", "Originals");
-                var condensedPath = Path.Combine(originalsPath, Path.GetFileName(_originalImagePath));
+                var toneMappedPath = Path.Combine(originalsPath, Path.GetFileName(_originalImagePath));
 
-                if (File.Exists(condensedPath))
+                if (File.Exists(toneMappedPath))
                 {
                     _btnSwitchVersion.Text = SafeT("bp.editor.button.switch_to_tonemapped", "Switch to ToneMapped");
                     _toolTip.SetToolTip(_btnSwitchVersion, SafeT("bp.editor.button.switch_to_tonemapped.tooltip", ""));
@@ -1462,7 +1462,7 @@ namespace BetterPictureAddon
         /// Returns the full path of the saved file, or null on failure.
         /// The watermark is applied before this method is called.
         /// </summary>
-        private string SaveImage(Image<Rgba64> screenshot, string prefix, string targetFolder, string format, int quality)
+        private string SaveImage(Image<Rgba64> image, string prefix, string targetFolder, string format, int quality)
         {
             try
             {
@@ -1477,7 +1477,7 @@ namespace BetterPictureAddon
                 if (formatExtension == ".jpg")
                 {
                     // JPEG is 8-bit only, so convert to Rgba32 before encoding.
-                    using var image32 = screenshot.CloneAs<Rgba32>();
+                    using var image32 = image.CloneAs<Rgba32>();
                     image32.Save(fullPath, new JpegEncoder { Quality = quality });
                 }
                 else // PNG
@@ -1487,7 +1487,7 @@ namespace BetterPictureAddon
                         BitDepth = PngBitDepth.Bit16, // Explicitly save as 16-bit, regardless of input
                         CompressionLevel = PngCompressionLevel.BestCompression
                     };
-                    screenshot.Save(fullPath, encoder);
+                    image.Save(fullPath, encoder);
                 }
                 return fullPath;
             }

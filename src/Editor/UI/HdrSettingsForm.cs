@@ -136,7 +136,7 @@ namespace BetterPictureAddon.Editor.UI
             // Commits typed text to the slider. Out-of-range input is clamped, for example
             // Contrast 3.5 becomes 350, then 200, which shows as 2.00. Unparsable text reverts to
             // the slider's current value.
-            void OnValueChanged()
+            void CommitValueBoxText()
             {
                 // A comma is turned into a point and parsed invariantly, so both "1,5" and "1.5"
                 // read as 1.5. Because NumberStyles.Any allows thousands separators, though,
@@ -150,10 +150,10 @@ namespace BetterPictureAddon.Editor.UI
                 float formattedVal = paramName == nameof(HDRParameters.WhiteBalance) ? slider.Value : slider.Value / 100f;
                 valueBox.Text = formattedVal.ToString("F2", CultureInfo.CurrentCulture);
             }
-            valueBox.Leave += (s, e) => OnValueChanged();
+            valueBox.Leave += (s, e) => CommitValueBoxText();
             // Suppressing the key press stops the Enter key from being passed on after the value
             // is committed.
-            valueBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { OnValueChanged(); e.SuppressKeyPress = true; } };
+            valueBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { CommitValueBoxText(); e.SuppressKeyPress = true; } };
 
             layout.Controls.Add(slider, 0, 0);
             layout.Controls.Add(valueBox, 1, 0);
