@@ -79,7 +79,7 @@ namespace BetterPictureAddon
             _host = host;
             // Keep the Editor theme mirror in sync with SCOverlay so EditorForm /
             // controls / modals pick up the active theme without each being wired.
-            global::BetterPictureAddon.Editor.UI.Theme.Sync(host);
+            Theme.Sync(host);
             _captureService = new CaptureService(_host);
             _addonPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? "";
             

@@ -455,7 +455,7 @@ namespace BetterPictureAddon
             // editor is being replaced by SwitchToEditor, or when closing moved or deleted the files.
             FormClosing += async (s, e) =>
             {
-                // Save any pending HDRJSON changes to handle UI interactions without mouse-up.
+                // Save any pending HDR JSON changes to handle UI interactions without mouse-up.
                 if (_isHdrProject && !_isSwitchingFile && File.Exists(_originalImagePath))
                 {
                     await SaveHdrProjectFileAsync();
@@ -1918,7 +1918,7 @@ namespace BetterPictureAddon
 
         private Button CreateActionButton(string text, EventHandler onClick, bool isUserPreset = false, bool isActive = false)
         {
-            var button = new global::BetterPictureAddon.Editor.UI.HoloButton
+            var button = new HoloButton
             {
                 Text = text,
                 Dock = DockStyle.Top,

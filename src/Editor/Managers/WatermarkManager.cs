@@ -178,8 +178,8 @@ public class WatermarkManager
         
         // Keeps the watermark at the same relative spot. For example, x 100 of 400 becomes x 200
         // of 800.
-        float relX = (float)_position.X / oldSize.Width;
-        float relY = (float)_position.Y / oldSize.Height;
+        float relX = _position.X / oldSize.Width;
+        float relY = _position.Y / oldSize.Height;
 
         _position = new PointF(newSize.Width * relX, newSize.Height * relY);
     }

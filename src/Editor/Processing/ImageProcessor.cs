@@ -109,12 +109,11 @@ namespace BetterPictureAddon.Editor.Processing
                         var source = new Rgb(pixel.R / 65535f, pixel.G / 65535f, pixel.B / 65535f);
                         var hsl = converter.ToHsl(in source);
                         float s = hsl.S;
-                        float max = 1f;
                         // Low-saturation pixels gain the most. Above 0.6 the boost fades linearly
                         // to zero at 1.0. For example, s=0.8 with vibrance 1 gives 0.2×0.5 = 0.1.
                         float amt = (1f - Math.Abs(s)) * vibrance;
                         if (s > 0.6f) amt *= 1 - (s - 0.6f) / 0.4f;
-                        var hsl2 = new Hsl(hsl.H, Math.Clamp(s + amt, 0f, max), hsl.L);
+                        var hsl2 = new Hsl(hsl.H, Math.Clamp(s + amt, 0f, 1f), hsl.L);
                         var rgb = converter.ToRgb(in hsl2);
                         pixel.R = (ushort)(rgb.R * 65535); pixel.G = (ushort)(rgb.G * 65535); pixel.B = (ushort)(rgb.B * 65535);
                     }
