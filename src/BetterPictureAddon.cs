@@ -243,12 +243,9 @@ namespace BetterPictureAddon
                 await Task.Delay(50);
             }
 
-            // Forms are restored only after the capture has returned. If TakeScreenshotAsync
-            // throws, the error is logged here, as nothing observes an async void handler, and
-            // they are restored all the same.
-            CaptureResult? captureResult = null;
-            try { captureResult = await _captureService.TakeScreenshotAsync(CaptureModeSetting, GlobalHdrParameters, _selectedMonitor); }
-            catch (Exception ex) { _host.LogError("[BetterPicture] Screen capture failed.", ex); }
+            // Forms are restored only after the capture has returned. TakeScreenshotAsync logs a
+            // failed capture and gives null, so they are restored then too.
+            var captureResult = await _captureService.TakeScreenshotAsync(CaptureModeSetting, GlobalHdrParameters, _selectedMonitor);
 
             // --- Wiederanzeigen ---
             if (_isPhotoModeActive)
