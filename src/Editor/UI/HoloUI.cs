@@ -7,11 +7,11 @@ namespace BetterPictureAddon.Editor.UI
     {
         /// <summary>
         /// Gives the form the host's background, text colour and font, and its text boxes the
-        /// field colours. Controls added later keep their own colours.
+        /// field colours (Theme, synced by the add-on's Initialize). Controls added later keep
+        /// their own colours.
         /// </summary>
         public static void ApplyTheme(Form form, IAddonHost host)
         {
-            Theme.Sync(host);
             form.BackColor = host.Theme_Background_Opaque;
             form.ForeColor = Theme.Text;
             form.Font = host.Theme_TextFont;
