@@ -146,9 +146,13 @@ namespace BetterPictureAddon.Tests
             using var editor = new Editor().Open();
             editor.Send("{\"action\":\"adjust\",\"param\":\"saturation\",\"value\":-100}");
             var grey = Centre(editor.Preview(2));
-            // Sent twice quickly, as a double press does, it exports once.
-            editor.Send("{\"action\":\"export\"}");
-            editor.Send("{\"action\":\"export\"}");
+            // Sent twice in one turn of the UI thread, as a double press does, so the second comes
+            // while the first export runs: it exports once.
+            editor.Session.Host.Invoke(() =>
+            {
+                editor.Send("{\"action\":\"export\"}");
+                editor.Send("{\"action\":\"export\"}");
+            });
             var notified = "[notify] " + editor.Session.Host.T("bp.editor.notify.saved");
             HostSession.WaitFor(() => editor.Session.Output.Contains(notified), "the saved notification");
             Thread.Sleep(1000);
